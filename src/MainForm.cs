@@ -345,9 +345,9 @@ namespace AutoBaodeng
                 // These two colours must stay in step with UpdateToggle's base colours: red while
                 // running, green while idle.
                 Color bc = running ? Color.FromArgb(198, 58, 58) : Color.FromArgb(35, 165, 94);
-                using (var gp = Gfx.Round(rBtnMini, rBtnMini.Height / 2))
+                using (var gp = UiKit.Round(rBtnMini, rBtnMini.Height / 2))
                 using (var bs = new SolidBrush(bc)) g.FillPath(bs, gp);
-                using (var gp = Gfx.Round(new Rectangle(rBtnMini.X + 1, rBtnMini.Y + 1, rBtnMini.Width - 2, 13), 13))
+                using (var gp = UiKit.Round(new Rectangle(rBtnMini.X + 1, rBtnMini.Y + 1, rBtnMini.Width - 2, 13), 13))
                 using (var bs = new SolidBrush(Color.FromArgb(30, 255, 255, 255))) g.FillPath(bs, gp);
                 using (var f = new Font("Microsoft YaHei", 10f, FontStyle.Bold))
                 using (var bs = new SolidBrush(Color.White))
