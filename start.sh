@@ -1,8 +1,13 @@
 #!/usr/bin/env bash
-# 构建并启动自动爆灯；没有 DISPLAY 时放进 xvfb-run
+# 构建并启动自动爆灯；没有 DISPLAY 时放进 xvfb-run。开播助手的替身没在跑就先把它开起来
 set -e
 cd "$(dirname "$0")"
 if [ -z "$DISPLAY" ]; then exec xvfb-run -a -s "-screen 0 1280x900x24" "$0" "$@"; fi
-export MONO_IOMAP=all
+export MONO_IOMAP=all PATH="$HOME/.dotnet/tools:$PATH"
 dotnet build src -nologo -v q
+dotnet build stubs/Assistant -nologo -v q
+if ! pgrep -f Assistant.exe >/dev/null; then
+    mono stubs/Assistant/bin/Debug/net48/Assistant.exe &
+    sleep 2
+fi
 exec mono src/bin/Debug/net48/AutoBaodeng.exe

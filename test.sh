@@ -3,5 +3,5 @@
 set -e
 cd "$(dirname "$0")"
 if [ -z "$DISPLAY" ]; then exec xvfb-run -a -s "-screen 0 1280x900x24" "$0" "$@"; fi
-export MONO_IOMAP=all
+export MONO_IOMAP=all PATH="$HOME/.dotnet/tools:$PATH"
 dotnet test tests -nologo
