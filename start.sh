@@ -6,6 +6,9 @@ if [ -z "$DISPLAY" ]; then exec xvfb-run -a -s "-screen 0 1280x900x24" "$0" "$@"
 export MONO_IOMAP=all PATH="$HOME/.dotnet/tools:$PATH"
 dotnet build src -nologo -v q
 dotnet build stubs/Assistant -nologo -v q
+# 缩小态用到的 Windows 调用：X11 替身库和 dllmap 放到 exe 旁边
+gcc -shared -fPIC -O2 -o src/bin/Debug/net48/libwin32stub.so stubs/win32.c -lX11 -lpthread
+cp stubs/AutoBaodeng.exe.config src/bin/Debug/net48/
 if ! pgrep -f Assistant.exe >/dev/null; then
     mono stubs/Assistant/bin/Debug/net48/Assistant.exe &
     sleep 2
