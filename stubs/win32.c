@@ -2,7 +2,7 @@
  * 替身：Windows 的 user32 / gdi32 / dwmapi 在 Mono 下没有，这里用 Xlib 做一个小替身，
  * 只实现自动爆灯缩小态调用到的那几个函数（AutoBaodeng.exe.config 把三个 dll 映射到本库）。
  * Mono 里 Control.Handle 是窗口客户区的 X 窗口；顶层窗口的标题在 _NET_WM_NAME（UTF-8）。
- * 编译：gcc -shared -fPIC -o libwin32stub.so win32.c -lX11
+ * 编译：gcc -shared -fPIC -o libwin32stub.so win32.c -lX11 -lpthread
  */
 #include <stdint.h>
 #include <stdlib.h>
