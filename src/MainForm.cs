@@ -20,7 +20,7 @@ namespace AutoBaodeng
         [DllImport("user32.dll")] static extern int SetWindowLong(IntPtr h, int i, int v);
         [DllImport("user32.dll")] static extern IntPtr GetDC(IntPtr h);
         [DllImport("user32.dll")] static extern int ReleaseDC(IntPtr h, IntPtr dc);
-        [DllImport("user32.dll")] static extern bool UpdateLayeredWindow(IntPtr hwnd, IntPtr dcDst, ref PNT dst, ref SZ size, IntPtr dcSrc, ref PNT src, int key, ref BLEND blend, int flags);
+        [DllImport("user32.dll", SetLastError = true)] static extern bool UpdateLayeredWindow(IntPtr hwnd, IntPtr dcDst, ref PNT dst, ref SZ size, IntPtr dcSrc, ref PNT src, int key, ref BLEND blend, int flags);
         [DllImport("gdi32.dll")] static extern IntPtr CreateCompatibleDC(IntPtr hdc);
         [DllImport("gdi32.dll")] static extern IntPtr SelectObject(IntPtr hdc, IntPtr obj);
         [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr obj);
@@ -108,7 +108,7 @@ namespace AutoBaodeng
             try
             {
                 string ip = Path.Combine(root, "icon.png");
-                if (File.Exists(ip)) using (var fs = new FileStream(ip, FileMode.Open, FileAccess.Read)) pic.Image = new Bitmap(fs);
+                if (File.Exists(ip)) using (var fs = new FileStream(ip, FileMode.Open, FileAccess.Read)) using (var b = new Bitmap(fs)) pic.Image = new Bitmap(b);
                 else pic.Image = LoadIcon(64).ToBitmap();
             }
             catch { }
@@ -278,6 +278,8 @@ namespace AutoBaodeng
             // Re-entry guard: a second call would re-layer the window and restart following.
             if (mini) return;
             mini = true;
+            // 记下展开态的大小和位置：窗口已最小化，位置取 RestoreBounds
+            normalSize = ClientSize; normalLocation = RestoreBounds.Location;
             // Fallback for a saved normal size or location that is unset or off-screen, so
             // ExitMini always has something sane to restore.
             if (normalSize.Width < 200 || normalSize.Height < 200) normalSize = new Size(436, 324);
@@ -662,7 +664,8 @@ namespace AutoBaodeng
             if (!mini || !followPp) return;
             if (ppHwnd == IntPtr.Zero) ppHwnd = FindPpWindow();
             if (ppHwnd == IntPtr.Zero) return;
-            RECT r; if (!GetWindowRect(ppHwnd, out r)) return;
+            // 窗口没了（助手关掉或重开）：丢掉旧句柄，下次重新找
+            RECT r; if (!GetWindowRect(ppHwnd, out r)) { ppHwnd = IntPtr.Zero; return; }
             // The mini button hides while the assistant window is minimized. It is shown and
             // re-rendered once that window is restored.
             if (IsIconic(ppHwnd)) { if (Visible) Hide(); return; }
@@ -775,6 +778,7 @@ namespace AutoBaodeng
             // the default is kept and startup continues.
             try { psi.StandardOutputEncoding = System.Text.Encoding.GetEncoding(936); } catch { }
             try { psi.StandardErrorEncoding = System.Text.Encoding.GetEncoding(936); } catch { }
+            if (proc != null) proc.Dispose();   // 上一次的进程已退出，放掉它的句柄
             proc = new Process();
             proc.StartInfo = psi;
             proc.OutputDataReceived += (s, e) => OnLine(e.Data);
@@ -784,9 +788,10 @@ namespace AutoBaodeng
             proc.Exited += (s, e) =>
             {
                 // 必须在 invoke 之前把 ExitCode 读出来：BeginInvoke 有时间差
-                int c = -1; try { c = proc.ExitCode; } catch { }
-                // Exited is raised off the UI thread, so ShowExitReason is queued onto the form.
-                this.BeginInvoke(new Action(() => { ShowExitReason(c); }));
+                int c = -1; try { c = ((Process)s).ExitCode; } catch { }
+                // Exited is raised off the UI thread, so ShowExitReason is queued onto the form;
+                // an older run that exits after a new one has started is ignored.
+                this.BeginInvoke(new Action(() => { if (s == proc) ShowExitReason(c); }));
             };
             proc.Start();
             // Asynchronous reads can only begin after Start. Reading both streams keeps the child

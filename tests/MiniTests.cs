@@ -37,9 +37,17 @@ namespace AutoBaodeng.Tests
                 Assert.Equal(new[] { "130", "70" }, File.ReadAllLines(gapFile));
                 pp.Location = new Point(pp.Left + 40, pp.Top + 10);
                 Assert.True(Ui.Until(() => m.Location == docked(130, 70), 3000), m.Location.ToString());
+
+                // 助手关掉再开：贴到新开的窗口上
+                pp.Close();
+                pp = new AssistantForm(AssistantForm.DefaultPort + 2);
+                pp.Show();
+                pp.Location = new Point(pp.Left - 60, pp.Top - 30);
+                Assert.True(Ui.Until(() => m.Location == docked(130, 70), 3000), m.Location.ToString());
             }
             finally
             {
+                Ui.Call(m, "ExitMini");   // 停掉跟随计时器，别让它在后面的测试里找助手窗口
                 Ui.Quit(m);
                 pp.Close();
                 File.Delete(gapFile);
