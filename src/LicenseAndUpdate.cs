@@ -402,7 +402,7 @@ namespace AutoBaodeng
             {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(feed);
                 req.Timeout = 8000; req.ReadWriteTimeout = 8000;
-                req.UserAgent = "AutoBaoDeng/v7.2";
+                req.UserAgent = "AutoBaoDeng/" + AppInfo.Ver;
                 req.CachePolicy = new System.Net.Cache.RequestCachePolicy(
                     System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
@@ -415,7 +415,7 @@ namespace AutoBaodeng
                     string url = p[1].Trim();
                     string note = p.Length > 2 ? p[2].Trim() : "";
                     if (ver == "" || url == "") return null;
-                    if (CompareVer(ver, "v7.2") <= 0) return null;  // 没有新版本
+                    if (CompareVer(ver, AppInfo.Ver) <= 0) return null;  // 没有新版本
                     return new string[] { ver, url, note };
                 }
             }
@@ -428,7 +428,7 @@ namespace AutoBaodeng
             string file = Path.Combine(Path.GetTempPath(), "自动爆灯_新版本_安装.exe");
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Timeout = 60000; req.ReadWriteTimeout = 60000;
-            req.UserAgent = "AutoBaoDeng/v7.2";
+            req.UserAgent = "AutoBaoDeng/" + AppInfo.Ver;
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
             using (Stream s = resp.GetResponseStream())
             using (FileStream fs = new FileStream(file, FileMode.Create, FileAccess.Write))
@@ -543,7 +543,7 @@ namespace AutoBaodeng
         public UpdateForm(string[] info)
         {
             this.info = info;
-            Text = "自动爆灯 v7.2 · 发现新版本";
+            Text = AppInfo.Full + " · 发现新版本";
             ClientSize = new Size(474, 322);   // 留出卡片四周边距
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
@@ -567,7 +567,7 @@ namespace AutoBaodeng
 
             // 标题
             UiKit.Txt(card, "发现新版本 " + info[0], 24, 20, 400, 34, UiKit.TEXT, 15, true);
-            UiKit.Txt(card, "你现在用的是 v7.2，新版本 " + info[0] + " 可以装了。",
+            UiKit.Txt(card, "你现在用的是 " + AppInfo.Ver + "，新版本 " + info[0] + " 可以装了。",
                 24, 58, 400, 22, UiKit.SUB, 9, false);
 
             // 更新说明（深底小块）
@@ -684,7 +684,7 @@ namespace AutoBaodeng
 
         public ActivateForm(string reason)
         {
-            Text = "自动爆灯 · 激活";
+            Text = AppInfo.Name + " · 激活";
             ClientSize = new Size(460, 336);   // 留出卡片四周边距
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;

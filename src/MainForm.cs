@@ -90,7 +90,7 @@ namespace AutoBaodeng
         public MainForm()
         {
             root = AppDomain.CurrentDomain.BaseDirectory;
-            Text = "自动爆灯 v7.2";
+            Text = AppInfo.Full;
             ClientSize = new Size(436, 324);
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Th.BG;
@@ -114,7 +114,7 @@ namespace AutoBaodeng
             catch { }
             Controls.Add(pic);
 
-            lblTitle = new Label{ Text = "自动爆灯", Font = new Font("Microsoft YaHei", 16f, FontStyle.Bold), ForeColor = Th.TXT, AutoSize = true, UseCompatibleTextRendering = false, BackColor = Color.Transparent, Location = new Point(56, 4) };
+            lblTitle = new Label{ Text = AppInfo.Name, Font = new Font("Microsoft YaHei", 16f, FontStyle.Bold), ForeColor = Th.TXT, AutoSize = true, UseCompatibleTextRendering = false, BackColor = Color.Transparent, Location = new Point(56, 4) };
             Controls.Add(lblTitle);
             lblSub = new Label{ Text = "纯接口 · 不开面板 · 不动鼠标", ForeColor = Color.FromArgb(142, 142, 158), Font = new Font("Microsoft YaHei", 8.5f), AutoSize = true, BackColor = Color.Transparent, Location = new Point(58, 32) };
             Controls.Add(lblSub);
@@ -195,7 +195,7 @@ namespace AutoBaodeng
             // 托盘
             notify = new NotifyIcon();
             notify.Icon = LoadIcon(16);
-            notify.Text = "自动爆灯";
+            notify.Text = AppInfo.Name;
             notify.Visible = true;
             var m = new ContextMenuStrip();
             m.Renderer = new ToolStripProfessionalRenderer(new DarkMenu());
@@ -759,7 +759,7 @@ namespace AutoBaodeng
         void StartRunner()
         {
             if (proc != null && !proc.HasExited) { AppendLog("已经在运行了。"); return; }
-            if (!File.Exists(ScriptPath)) { MessageBox.Show("找不到脚本：" + ScriptPath, "自动爆灯", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+            if (!File.Exists(ScriptPath)) { MessageBox.Show("找不到脚本：" + ScriptPath, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
             // Removes a flag left by an earlier stop so it isn't taken as a request to stop this
             // new run.
             try { File.Delete(StopFlagPath); } catch { }
@@ -870,7 +870,7 @@ namespace AutoBaodeng
             {
                 e.Cancel = true;
                 Hide();
-                notify.ShowBalloonTip(2000, "自动爆灯", "已缩到托盘，还在后台跑。双击托盘图标回来。", ToolTipIcon.Info);
+                notify.ShowBalloonTip(2000, AppInfo.Name, "已缩到托盘，还在后台跑。双击托盘图标回来。", ToolTipIcon.Info);
                 return;
             }
             StopRunner(false);

@@ -33,7 +33,7 @@ namespace AutoBaodeng
             AutoStart = AutoStartOn();
             Changed = false;
 
-            Text = "自动爆灯 · 设置";
+            Text = AppInfo.Name + " · 设置";
             ClientSize = new Size(452, 424);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
