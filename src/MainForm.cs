@@ -177,7 +177,7 @@ namespace AutoBaodeng
             dotMini.BackColor = TransKey;
             miniPanel.Controls.Add(dotMini);
 
-            btnMiniToggle = new RoundButton { Text = "开始", Radius = 15, Glossy = true, BaseColor = Color.FromArgb(35, 165, 94), HoverColor = Color.FromArgb(45, 190, 114), Font = new Font("Microsoft YaHei", 10f, FontStyle.Bold), Location = new Point(26, 7), Size = new Size(94, 30) };
+            btnMiniToggle = new RoundButton { Text = "开始", Radius = 15, Glossy = true, BaseColor = Th.GREEN, HoverColor = Th.GREEN_H, Font = new Font("Microsoft YaHei", 10f, FontStyle.Bold), Location = new Point(26, 7), Size = new Size(94, 30) };
             btnMiniToggle.Click += (s, e) => { if (proc != null && !proc.HasExited) StopRunner(true); else StartRunner(); };
             miniPanel.Controls.Add(btnMiniToggle);
 
@@ -185,7 +185,7 @@ namespace AutoBaodeng
             // mouse input reaches the form directly.
             WireMini(miniPanel); WireMini(dotMini); WireMini(this);
 
-            btnMiniExpand = new RoundButton{ Text = "⌃", Radius = 10, BaseColor = Color.FromArgb(42, 42, 56), HoverColor = Color.FromArgb(62, 62, 80), Font = new Font("Segoe UI Symbol", 10f, FontStyle.Bold), Location = new Point(124, 12), Size = new Size(20, 20) };
+            btnMiniExpand = new RoundButton{ Text = "⌃", Radius = 10, BaseColor = UiKit.BTN, HoverColor = Color.FromArgb(62, 62, 80), Font = new Font("Segoe UI Symbol", 10f, FontStyle.Bold), Location = new Point(124, 12), Size = new Size(20, 20) };
             btnMiniExpand.Click += (s, e) => { followPp = true; ExitMini(); };
             miniPanel.Controls.Add(btnMiniExpand);
             miniPanel.DoubleClick += (s, e) => { followPp = true; ExitMini(); };
@@ -346,7 +346,7 @@ namespace AutoBaodeng
                 using (var bs = new SolidBrush(miniStatusColor)) g.FillEllipse(bs, 4, 18, 8, 8);
                 // These two colours must stay in step with UpdateToggle's base colours: red while
                 // running, green while idle.
-                Color bc = running ? Color.FromArgb(198, 58, 58) : Color.FromArgb(35, 165, 94);
+                Color bc = running ? Th.RED : Th.GREEN;
                 using (var gp = UiKit.Round(rBtnMini, rBtnMini.Height / 2))
                 using (var bs = new SolidBrush(bc)) g.FillPath(bs, gp);
                 using (var gp = UiKit.Round(new Rectangle(rBtnMini.X + 1, rBtnMini.Y + 1, rBtnMini.Width - 2, 13), 13))
@@ -484,7 +484,7 @@ namespace AutoBaodeng
             TransparencyKey = Color.Empty;
             BackColor = Th.BG;
             miniPanel.BackColor = Th.CARD; miniPanel.FillColor = Th.CARD; miniPanel.Bare = false;
-            btnMiniToggle.BackColor = Color.FromArgb(42, 42, 56); btnMiniExpand.BackColor = Color.FromArgb(42, 42, 56);
+            btnMiniToggle.BackColor = UiKit.BTN; btnMiniExpand.BackColor = UiKit.BTN;
             btnMiniToggle.HardEdge = false; btnMiniExpand.HardEdge = false;
             btnMiniToggle.Region = null; btnMiniExpand.Region = null; dotMini.Region = null; Region = null;
             ApplyRoundCorner(false);
@@ -689,8 +689,8 @@ namespace AutoBaodeng
         void UpdateToggle(bool running)
         {
             btnMiniToggle.Text = running ? "停止" : "开始";
-            btnMiniToggle.BaseColor = running ? Color.FromArgb(198, 58, 58) : Color.FromArgb(35, 165, 94);
-            btnMiniToggle.HoverColor = running ? Color.FromArgb(222, 74, 74) : Color.FromArgb(45, 190, 114);
+            btnMiniToggle.BaseColor = running ? Th.RED : Th.GREEN;
+            btnMiniToggle.HoverColor = running ? Th.RED_H : Th.GREEN_H;
             btnMiniToggle.Invalidate();
             // In mini mode the visible face is the bitmap, not btnMiniToggle, so it must be
             // re-rendered.

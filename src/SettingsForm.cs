@@ -55,7 +55,7 @@ namespace AutoBaodeng
             numGap.Location = new Point(24, 80);
             numGap.Min = 1; numGap.Max = 600;
             // Clamped into the box's 1..600 range, so 0 becomes 1 and 900 becomes 600.
-            numGap.Value = Math.Max(1, Math.Min(600, interval));
+            numGap.Value = Math.Max(numGap.Min, Math.Min(numGap.Max, interval));
             card.Controls.Add(numGap);
             UiKit.Txt(card, "建议 5 秒以上，太快容易被平台拦。", 124, 86, 280, 20,
                       UiKit.SUB, 8f, false);
