@@ -200,11 +200,11 @@ namespace AutoBaodeng
             var m = new ContextMenuStrip();
             m.Renderer = new ToolStripProfessionalRenderer(new DarkMenu());
             m.BackColor = Th.CARD; m.ForeColor = Th.TXT;
-            var miShow = m.Items.Add("显示主界面", null, (s, e) => ShowMain());
-            var miStart = m.Items.Add("开始", null, (s, e) => StartRunner());
-            var miStop = m.Items.Add("停止", null, (s, e) => StopRunner(true));
+            m.Items.Add("显示主界面", null, (s, e) => ShowMain());
+            m.Items.Add("开始", null, (s, e) => StartRunner());
+            m.Items.Add("停止", null, (s, e) => StopRunner(true));
             m.Items.Add(new ToolStripSeparator());
-            var miExit = m.Items.Add("退出", null, (s, e) => { reallyExit = true; Close(); });
+            m.Items.Add("退出", null, (s, e) => { reallyExit = true; Close(); });
             foreach (ToolStripItem it in m.Items) it.ForeColor = Th.TXT;
             notify.ContextMenuStrip = m;
             notify.DoubleClick += (s, e) => ShowMain();
@@ -391,7 +391,7 @@ namespace AutoBaodeng
         void Dbg(string m)
         {
             // Best-effort trace; if the logs folder is missing, the write throws and is swallowed.
-            try { System.IO.File.AppendAllText(System.IO.Path.Combine(root, "logs", "mini.log"), DateTime.Now.ToString("HH:mm:ss.fff") + " " + m + Environment.NewLine); }
+            try { File.AppendAllText(Path.Combine(root, "logs", "mini.log"), DateTime.Now.ToString("HH:mm:ss.fff") + " " + m + Environment.NewLine); }
             catch { }
         }
 
@@ -570,7 +570,7 @@ namespace AutoBaodeng
             {
                 // Ids are collected before any kill so the WMI result set isn't walked while
                 // processes vanish. Each failed kill is skipped and not counted.
-                var ids = new System.Collections.Generic.List<int>();
+                var ids = new List<int>();
                 using (var sr = new ManagementObjectSearcher("SELECT ProcessId,CommandLine FROM Win32_Process WHERE Name='powershell.exe'"))
                     foreach (ManagementObject o in sr.Get())
                     {
