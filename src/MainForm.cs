@@ -119,9 +119,9 @@ namespace AutoBaodeng
             lblSub = new Label{ Text = "纯接口 · 不开面板 · 不动鼠标", ForeColor = Color.FromArgb(142, 142, 158), Font = new Font("Microsoft YaHei", 8.5f), AutoSize = true, BackColor = Color.Transparent, Location = new Point(58, 32) };
             Controls.Add(lblSub);
 
-            RoundButton btnMin = new RoundButton{ Text = "⚙ 设置", Radius = 8, BaseColor = Color.FromArgb(40, 40, 54), HoverColor = Color.FromArgb(54, 54, 72), Font = new Font("Microsoft YaHei", 8.5f), Size = new Size(64, 26), Location = new Point(356, 8) };
-            btnMin.Click += (s, e) => OpenSettings();
-            Controls.Add(btnMin);
+            RoundButton btnSettings = new RoundButton{ Text = "⚙ 设置", Radius = 8, BaseColor = Color.FromArgb(40, 40, 54), HoverColor = Color.FromArgb(54, 54, 72), Font = new Font("Microsoft YaHei", 8.5f), Size = new Size(64, 26), Location = new Point(356, 8) };
+            btnSettings.Click += (s, e) => OpenSettings();
+            Controls.Add(btnSettings);
 
             card = new RoundPanel{ Radius = 14, FillColor = Th.CARD, Location = new Point(16, 48), Size = new Size(404, 136) };
             Controls.Add(card);
@@ -133,15 +133,15 @@ namespace AutoBaodeng
             lblCount = new Label{ Text = "已发 0 · 失败 0", ForeColor = Th.MUTE, Font = new Font("Microsoft YaHei", 9f), AutoSize = true, BackColor = Color.Transparent, Location = new Point(272, 16) };
             card.Controls.Add(lblCount);
 
-            Label l1 = new Label{ Text = "间隔", ForeColor = Th.DIM, Font = new Font("Microsoft YaHei", 9f), AutoSize = true, BackColor = Color.Transparent, Location = new Point(16, 52) };
-            card.Controls.Add(l1);
+            Label lblGap = new Label{ Text = "间隔", ForeColor = Th.DIM, Font = new Font("Microsoft YaHei", 9f), AutoSize = true, BackColor = Color.Transparent, Location = new Point(16, 52) };
+            card.Controls.Add(lblGap);
             numGap = new NumBox(); numGap.Location = new Point(52, 47);
             card.Controls.Add(numGap);
-            Label l2 = new Label{ Text = "秒", ForeColor = Th.MUTE, Font = new Font("Microsoft YaHei", 8.5f), AutoSize = true, BackColor = Color.Transparent, Location = new Point(144, 52) };
-            card.Controls.Add(l2);
+            Label lblSec = new Label{ Text = "秒", ForeColor = Th.MUTE, Font = new Font("Microsoft YaHei", 8.5f), AutoSize = true, BackColor = Color.Transparent, Location = new Point(144, 52) };
+            card.Controls.Add(lblSec);
 
-            Label l3 = new Label{ Text = "表情", ForeColor = Th.DIM, Font = new Font("Microsoft YaHei", 9f), AutoSize = true, BackColor = Color.Transparent, Location = new Point(172, 52) };
-            card.Controls.Add(l3);
+            Label lblEmo = new Label{ Text = "表情", ForeColor = Th.DIM, Font = new Font("Microsoft YaHei", 9f), AutoSize = true, BackColor = Color.Transparent, Location = new Point(172, 52) };
+            card.Controls.Add(lblEmo);
             cmbEmo = new DropBox(EMO_LIST); cmbEmo.Location = new Point(206, 47);
             cmbEmo.Refresh();
             card.Controls.Add(cmbEmo);
